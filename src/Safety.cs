@@ -62,8 +62,8 @@ namespace Ixnefen {
             Relative(relative);
             // The trailing separator stops a sibling such as "C:\game2" from passing as inside
             // "C:\game".
-            var full = Path.GetFullPath(root).TrimEnd('\\') + "\\";
-            var combined = Path.GetFullPath(Path.Combine(root, relative.Replace('/', '\\')));
+            var full = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var combined = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             if (!combined.StartsWith(full, StringComparison.OrdinalIgnoreCase)) throw Errors.Make("package-path-escape");
             PathCheck(combined);
             return combined;
