@@ -71,12 +71,13 @@ static void Serve(string site, string password) {
 }
 
 // The site's own certificate for packs.example, made when missing; packs.example.crt is the part
-// that stubs/start has Mono trust.
+// that stubs/start has Mono trust. Each one gets its own subject, so that it never takes the place
+// of an earlier one in Mono's store, which files certificates by subject.
 static X509Certificate2 Certificate() {
     var pfx = Path.Combine(AppContext.BaseDirectory, "packs.example.pfx");
     if (!File.Exists(pfx)) {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=packs.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest("CN=packs.example, OU=stand-in " + Guid.NewGuid().ToString("N"), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("packs.example");
         request.CertificateExtensions.Add(names.Build());
