@@ -6,6 +6,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using Mono.Unix;
 using Mono.Unix.Native;
@@ -25,7 +26,10 @@ static class SteamStandIn {
         File.WriteAllText(Path.Combine(steamapps, "appmanifest_892970.acf"),
             "\"AppState\"\n{\n\t\"appid\"\t\t\"892970\"\n\t\"name\"\t\t\"Valheim\"\n\t\"StateFlags\"\t\t\"4\"\n\t\"installdir\"\t\t\"Valheim\"\n" +
             "\t\"buildid\"\t\t\"" + args[1] + "\"\n\t\"TargetBuildID\"\t\t\"0\"\n\t\"UserConfig\"\n\t{\n\t}\n}\n");
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valheim.exe"), Path.Combine(game, "valheim.exe"), true);
+        // Left alone when unchanged, since a game still running from an earlier start holds it.
+        var valheim = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "valheim.exe");
+        var installed = Path.Combine(game, "valheim.exe");
+        if (!File.Exists(installed) || !File.ReadAllBytes(installed).SequenceEqual(File.ReadAllBytes(valheim))) File.Copy(valheim, installed, true);
         using (var key = Registry.CurrentUser.CreateSubKey("Software\\Valve\\Steam")) key.SetValue("SteamPath", steam);
         Active(Process.GetCurrentProcess().Id, args.Length == 3 ? 0 : 1);
         Console.WriteLine("Steam stand-in running: " + steam + ", Valheim build " + args[1] + (args.Length == 3 ? ", signed out" : ""));
