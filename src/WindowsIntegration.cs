@@ -15,7 +15,7 @@ using Microsoft.Win32;
 namespace Ixnefen {
     /// <summary>What the launcher needs from Windows, Steam and the game process.</summary>
     public static class WindowsIntegration {
-        public const string ValheimAppId = "892970";
+        private const string ValheimAppId = "892970";
         public const string LogName = "launcher.log";
         private const string LockName = "Local\\Ixnefen.Launcher";
         private const string SteamKey = "Software\\Valve\\Steam";

@@ -163,6 +163,7 @@ namespace Ixnefen.Tests {
         [InlineData(401, false, true, "password-rejected")]
         [InlineData(401, false, false, "password-stale")]
         [InlineData(404, false, true, "password-rejected")]
+        [InlineData(404, false, false, "password-stale")]
         [InlineData(404, true, false, "pack-missing")]
         [InlineData(410, false, false, "launcher-retired")]
         [InlineData(503, false, false, "downloads-paused")]
