@@ -214,9 +214,14 @@ sealed class LauncherWindow : Form {
   }
   /// <summary>
   /// Invoke blocks the worker thread until the function returns on the UI thread, so dialog results
-  /// come back synchronously.
+  /// come back synchronously; what the function threw is rethrown as it is (Mono wraps it).
   /// </summary>
-  T UI<T>(Func<T> function) { return (T)Invoke(function); }
+  T UI<T>(Func<T> function) {
+    try { return (T)Invoke(function); }
+    catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null) {
+      System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw;
+    }
+  }
 
   /// <summary>Records the stage and shows its message; safe to call from the worker thread.</summary>
   void Stage(string root, string code, string message) {

@@ -134,7 +134,7 @@ namespace Ixnefen {
         /// <summary>The install at gamePath must be Steam's own, up to date, and the build the release needs.</summary>
         public static void CheckBuild(string gamePath, string requiredBuild) {
             var folder = Path.GetFullPath(gamePath).TrimEnd(Path.DirectorySeparatorChar);
-            var common = Path.GetDirectoryName(folder);
+            var common = folder.Length == 0 ? null : Path.GetDirectoryName(folder);
             var steamapps = common == null ? null : Path.GetDirectoryName(common);
             var manifest = steamapps == null ? null : Path.Combine(steamapps, "appmanifest_" + ValheimAppId + ".acf");
             if (manifest == null || !File.Exists(manifest) || !File.Exists(Path.Combine(folder, "valheim.exe"))) throw Errors.Make("valheim-folder-invalid");

@@ -18,11 +18,11 @@ namespace Ixnefen.Tests {
                 Assert.Equal(new[] { pack.Game, Path.Combine(other, "steamapps", "common", "Valheim") }, WindowsIntegration.Discover(pack.Steam, null).Select(i => i.GamePath));
 
                 var shown = new List<string>();
-                var picks = new Queue<string>(new[] { null, pack.Folder, pack.Game });
+                var picks = new Queue<string>(new[] { null, pack.Folder, Path.GetPathRoot(pack.Game), pack.Game });
                 var chosen = WindowsIntegration.ChooseInstall(Pack.Build, () => WindowsIntegration.Discover(pack.Steam, null), WindowsIntegration.CheckBuild,
                     (e, retry, choose) => { shown.Add(e.Code); return ErrorAction.ChooseFolder; }, () => picks.Dequeue());
                 Assert.Equal(pack.Game, chosen);
-                Assert.Equal(new[] { "valheim-multiple-installs", "valheim-multiple-installs", "valheim-folder-invalid" }, shown);
+                Assert.Equal(new[] { "valheim-multiple-installs", "valheim-multiple-installs", "valheim-folder-invalid", "valheim-folder-invalid" }, shown);
 
                 LauncherException seen = null;
                 var thrown = Assert.Throws<LauncherException>(() => WindowsIntegration.ChooseInstall(Pack.Build, () => new List<SteamInstall>(),
