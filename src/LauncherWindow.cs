@@ -448,7 +448,8 @@ sealed class LauncherWindow : Form {
     while (true) {
       if (sessionPassword == null) {
         Stage(root, "waiting-for-password", "Enter the server password...");
-        sessionPassword = UI(() => Program.PromptPassword(this));
+        // A blank password leaves it null, so the fetch below reports password-empty and asks again.
+        Errors.Probe(() => sessionPassword = UI(() => Program.PromptPassword(this)));
         Stage(root, "fetching-private-manifest", "Checking signed content...");    // back to network wait
       }
       // The lambda captures this local copy rather than the field, which is cleared on rejection.
