@@ -227,14 +227,14 @@ namespace Ixnefen {
             // The lookups above match exact case. This check rejects keys that differ only in
             // case, which would otherwise give two readings of the same setting.
             if (manifest.approvedConfig.Keys.Count(k => k.Equals("HookGenPatcher.cfg", StringComparison.OrdinalIgnoreCase)) != 1 || file.Keys.Count(k => k.Equals("General", StringComparison.OrdinalIgnoreCase)) != 1 || section.Keys.Count(k => k.Equals("MMHOOKAssemblyNames", StringComparison.OrdinalIgnoreCase)) != 1) throw Errors.Make("hookgen-config-conflict");
-            var names2 = names.Split(',');
+            var assemblyNames = names.Split(',');
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (names2.Length > 64) throw Errors.Make("hookgen-too-many");
+            if (assemblyNames.Length > 64) throw Errors.Make("hookgen-too-many");
             // Each name must be a plain file name ending in ".dll", at most 100 characters, with
             // no duplicates ignoring case. Splitting on ',' keeps surrounding spaces, so "a.dll,
             // b.dll" fails.
-            foreach (var raw in names2) { Safe.Relative(raw); if (raw.Length > 100 || !Regex.IsMatch(raw, "^[A-Za-z0-9_][A-Za-z0-9_.-]*\\.dll$") || !seen.Add(raw)) throw Errors.Make("hookgen-name-unsafe"); }
-            return names2;
+            foreach (var raw in assemblyNames) { Safe.Relative(raw); if (raw.Length > 100 || !Regex.IsMatch(raw, "^[A-Za-z0-9_][A-Za-z0-9_.-]*\\.dll$") || !seen.Add(raw)) throw Errors.Make("hookgen-name-unsafe"); }
+            return assemblyNames;
         }
     }
 
