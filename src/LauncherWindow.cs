@@ -435,9 +435,8 @@ sealed class LauncherWindow : Form {
 
   /// <summary>Fetches and verifies the signed private manifest.</summary>
   static SignedRelease Fetch(ManifestTrust trust, string password, bool firstRun) {
-    // The manifest is capped at 2 MiB (2 * 1024 * 1024 = 2097152 bytes) and its signature at 512
-    // bytes.
-    byte[] bytes = Network.Download("/private/latest.json", password, 2 * 1024 * 1024, firstRun);
+    // The manifest is capped at 2 MiB (Safe.ManifestLimit) and its signature at 512 bytes.
+    byte[] bytes = Network.Download("/private/latest.json", password, Safe.ManifestLimit, firstRun);
     byte[] sig = Network.Download("/private/latest.json.sig", password, 512, firstRun);
     return trust.Verify(bytes, sig);
   }
