@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Ixnefen {
     /// <summary>
     /// Serialized user settings. The password field name suggests DPAPI-protected storage.
